@@ -1,0 +1,20 @@
+using System;
+
+namespace TORLANOR.ThermaDataLogger.Support
+{
+	#region Using Directives
+
+	using System;
+
+	#endregion
+
+	/// <summary>
+	/// Event data for a received item: a command byte with up to two payloads.
+	/// </summary>
+	public class RecvItemEventArgs : EventArgs
+	{
+		public byte command;
+		public byte[] value;
+		public byte[] SecondPayload;
+	}
+}
