@@ -106,7 +106,7 @@ namespace TORLANOR.ThermaDataLogger.Support
         public class ModemStatus
         {
             private byte value;
-            public ModemStatus(byte valuein)
+            public ModemStatus(byte valuein = 0)
             {
                 value = valuein;
             }
