@@ -1131,12 +1131,16 @@ namespace TORLANOR.ThermaDataLogger
          catch (Exception)
          {
          }
-         // Only the SerialPort is disposed here; a USB handle is released only through Close.
+         // The SerialPort is disposed here; a USB handle is released through Close.
          if (portMode == PortMode.Serial)
          {
             COMport.Dispose();
             COMport = null;
             portMode = PortMode.Unknown;
+         }
+         else
+         {
+            Close();
          }
       }
 
@@ -1182,7 +1186,7 @@ namespace TORLANOR.ThermaDataLogger
       public int USBdataBits;
       
       public StopBits USBstopBits;
-      public string USBNewLine;
+      public string USBNewLine = "\r\n";
 
       // here we go for XONXOFF and Modem Control Line values
       // Effectively hardware flow control (Default, RTS, DTR)
@@ -1220,7 +1224,7 @@ namespace TORLANOR.ThermaDataLogger
          USBXpress.GetNumberOfDevices(ref n);
          for (int i = 0; i < n; i++)
          {
-            StringBuilder SB = new StringBuilder();
+            StringBuilder SB = new StringBuilder(256);
             // Setting Length to 256 sizes the buffer that the native call fills. It is reset
             // before each call because each call shortens it.
             SB.Length = 256;
@@ -1295,7 +1299,7 @@ namespace TORLANOR.ThermaDataLogger
          }
          else
          {
-            StringBuilder usbserial=new StringBuilder();
+            StringBuilder usbserial=new StringBuilder(256);
             int numDevices=0;
             bool deviceFound=false;
             int deviceNum=-1;
@@ -1487,7 +1491,7 @@ namespace TORLANOR.ThermaDataLogger
          }
          else
          {
-            return "";
+            return ReadTo(NewLine);
          }
       }
 
@@ -1499,7 +1503,14 @@ namespace TORLANOR.ThermaDataLogger
          }
          else
          {
-            return "";
+            // Reads one byte at a time, decoded as ASCII as in ReadExisting, so nothing after
+            // value is taken from the cradle. ReadByte throws when nothing more is waiting.
+            string text = "";
+            while (!text.EndsWith(value, StringComparison.Ordinal))
+            {
+               text += System.Text.Encoding.ASCII.GetString(new byte[] { (byte)ReadByte() });
+            }
+            return text.Substring(0, text.Length - value.Length);
          }
       }
 
@@ -1571,13 +1582,8 @@ namespace TORLANOR.ThermaDataLogger
          }
          else
          {
-            // The buffer allows two bytes per char. For example, "AB" with NewLine "\r\n" gives (2
-            // + 2) * 2 = 8 bytes: the text as UTF-16 followed by the newline as UTF-16.
-            byte[] tmpBuffer = new byte[(text.Length + NewLine.Length) * 2];
-            Array.Copy(System.Text.Encoding.Unicode.GetBytes(text), tmpBuffer, System.Text.Encoding.Unicode.GetByteCount(text));
-            Array.Copy(System.Text.Encoding.Unicode.GetBytes(NewLine), 0, tmpBuffer, System.Text.Encoding.Unicode.GetByteCount(text), System.Text.Encoding.Unicode.GetByteCount(NewLine));
-            int pBytesWritten=0;
-            USBXpress.Write(USBHandle, tmpBuffer, ref pBytesWritten);
+            // The text and NewLine go out as ASCII, as Write(string) sends them.
+            Write(text + NewLine);
          }
       }
 
