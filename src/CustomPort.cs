@@ -60,7 +60,7 @@ namespace TORLANOR.ThermaDataLogger
       public CustomPort():this("COM1")
       {
          portMode = PortMode.Unknown;
-         USBHandle = IntPtr.Zero;
+         USBHandle = (IntPtr)(-1);
          COMport = null;
       }
 
@@ -426,6 +426,7 @@ namespace TORLANOR.ThermaDataLogger
             if (portMode == PortMode.Serial)
             {
                COMport.DataBits = value;
+               USBdataBits = value;
             }
             else
             {
@@ -672,6 +673,7 @@ namespace TORLANOR.ThermaDataLogger
             if (portMode == PortMode.Serial)
             {
                COMport.Parity = value;
+               USBparity = value;
             }
             else
             {
@@ -921,6 +923,7 @@ namespace TORLANOR.ThermaDataLogger
             if (portMode == PortMode.Serial)
             {
                COMport.StopBits = value;
+               USBstopBits = value;
             }
             else
             {
