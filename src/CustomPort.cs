@@ -1134,14 +1134,14 @@ namespace TORLANOR.ThermaDataLogger
          catch (Exception)
          {
          }
-         // The SerialPort is disposed here; a USB handle is released through Close.
+         // The SerialPort is disposed here; an open USB handle is released through Close.
          if (portMode == PortMode.Serial)
          {
             COMport.Dispose();
             COMport = null;
             portMode = PortMode.Unknown;
          }
-         else
+         else if (IsOpen)
          {
             Close();
          }
