@@ -38,8 +38,6 @@ struct device
     unsigned vendor, product;
     char serial[64];
     intptr_t handle; /* 0 while closed */
-    int baudRate;
-    int16_t lineControl;
     uint8_t lines; /* DTR and RTS as driven by SI_SetFlowControl */
     size_t queued;
     uint8_t queue[QUEUE_SIZE];
@@ -68,11 +66,10 @@ static void scanBus(void)
         memset(d, 0, sizeof *d);
         d->vendor = 0x10C4;
         d->product = 0x8213;
-        if (strchr(entry, ':') != NULL
-            && sscanf(entry, "%x:%x:%63s", &d->vendor, &d->product, d->serial) != 3)
-            continue;
         if (strchr(entry, ':') == NULL)
             snprintf(d->serial, sizeof d->serial, "%s", entry);
+        else if (sscanf(entry, "%x:%x:%63s", &d->vendor, &d->product, d->serial) != 3)
+            continue;
         deviceCount++;
     }
     free(list);
@@ -223,20 +220,16 @@ int SI_SetBaudRate(intptr_t handle, int32_t baudRate)
 {
     pthread_mutex_lock(&lock);
     struct device *d = find(handle);
-    int status = d == NULL ? SI_INVALID_HANDLE
-        : baudRate < 300 || baudRate > 921600 ? SI_INVALID_BAUDRATE : SI_SUCCESS;
-    if (status == SI_SUCCESS)
-        d->baudRate = baudRate;
     pthread_mutex_unlock(&lock);
-    return status;
+    return d == NULL ? SI_INVALID_HANDLE
+        : baudRate < 300 || baudRate > 921600 ? SI_INVALID_BAUDRATE : SI_SUCCESS;
 }
 
 int SI_SetLineControl(intptr_t handle, int16_t lineControl)
 {
+    (void)lineControl; /* a loopback plug has no framing to change */
     pthread_mutex_lock(&lock);
     struct device *d = find(handle);
-    if (d != NULL)
-        d->lineControl = lineControl;
     pthread_mutex_unlock(&lock);
     return d != NULL ? SI_SUCCESS : SI_INVALID_HANDLE;
 }
