@@ -139,8 +139,8 @@ namespace TORLANOR.ThermaDataLogger
             COMport.DataReceived += new SerialDataReceivedEventHandler(COMport_DataReceived);
             COMport.ErrorReceived += new SerialErrorReceivedEventHandler(COMport_ErrorReceived);
             COMport.PinChanged += new SerialPinChangedEventHandler(COMport_PinChanged);
-            // Settings are also copied into the USB fields because Open rebuilds the SerialPort
-            // from these fields, not from the existing COMport.
+            // Settings are also copied into the USB fields because Open brings the SerialPort's
+            // name and format up to date from these fields.
             USBID = portName;
             USBparity = parity;
             USBbaudRate = baudRate;
@@ -363,7 +363,7 @@ namespace TORLANOR.ThermaDataLogger
       /// <summary>
       /// The baud rate of the connection
       /// </summary>
-      [DefaultValue(9600)]
+      [DefaultValue(19200)]
       [Browsable(true), MonitoringDescription("BaudRate")]
       public int BaudRate
       {
@@ -383,7 +383,7 @@ namespace TORLANOR.ThermaDataLogger
             if (portMode == PortMode.Serial)
             {
                COMport.BaudRate = value;
-               // Keeps USBbaudRate in step because Open rebuilds the SerialPort from USBbaudRate.
+               // Keeps USBbaudRate in step because Open sets the SerialPort's rate from USBbaudRate.
                USBbaudRate = value;
             }
             else
@@ -733,7 +733,7 @@ namespace TORLANOR.ThermaDataLogger
             if (portMode == PortMode.Serial)
             {
                COMport.PortName = value;
-               // Keeps USBID in step because Open chooses the mode and builds the SerialPort from
+               // Keeps USBID in step because Open chooses the mode and names the SerialPort from
                // USBID.
                USBID = value;
             }
@@ -1031,7 +1031,7 @@ namespace TORLANOR.ThermaDataLogger
                }
             }
             // Detaching the handlers stops a closed SerialPort from forwarding events into this
-            // object. Open attaches handlers again to the new SerialPort it creates.
+            // object. Open attaches the handlers again.
             COMport.DataReceived -= new SerialDataReceivedEventHandler(COMport_DataReceived);
             COMport.ErrorReceived -= new SerialErrorReceivedEventHandler(COMport_ErrorReceived);            
             COMport.PinChanged -= new SerialPinChangedEventHandler(COMport_PinChanged);
@@ -1269,20 +1269,39 @@ namespace TORLANOR.ThermaDataLogger
       public void Open()
       {
          // here's where we check to see if we are openning a serial port or the port for a usbxpress cradle
-         if (USBID.ToLower().StartsWith("com")) portMode = PortMode.Serial;
+         if (USBID.ToLower().StartsWith("com") || USBID.ToLower().StartsWith(@"\\.\com")) portMode = PortMode.Serial;
          else if (USBID.ToLower().StartsWith("cradle")) portMode = PortMode.USB;
          else if (USBID.ToLower().StartsWith("therma")) portMode = PortMode.USB;
          else portMode = PortMode.Unknown;
 
-         // The mode is re-derived from USBID on every Open. Names starting with "cradle" or
-         // "therma" mean USB. Any other unmatched name is Unknown, falls into the USB search, and
-         // ends in "port not found".
+         // The mode is re-derived from USBID on every Open. Names starting with "com" or "\\.\com"
+         // mean serial, as in the constructor, and names starting with "cradle" or "therma" mean
+         // USB. Any other unmatched name is Unknown, falls into the USB search, and ends in "port
+         // not found".
          if (portMode == PortMode.Serial)
          {
-            COMport = null;
-            // A new SerialPort is built from the stored fields on each Open, with the forwarding
-            // handlers attached to it.
-            COMport = new SerialPort(USBID, USBbaudRate, USBparity, USBdataBits, USBstopBits);
+            // The SerialPort made before is kept, so the settings made on it before Open stay. The
+            // stored fields bring its name and format up to date, since a port used as a cradle
+            // keeps them only there. A new one is built when there is none or it is still open.
+            if (COMport == null || COMport.IsOpen)
+            {
+               COMport = null;
+               COMport = new SerialPort(USBID, USBbaudRate, USBparity, USBdataBits, USBstopBits);
+            }
+            else
+            {
+               // Only a changed name is set, since the PortName setter refuses the "\\.\" form,
+               // which the SerialPort constructor takes under Mono.
+               if (COMport.PortName != USBID) COMport.PortName = USBID;
+               COMport.BaudRate = USBbaudRate;
+               COMport.Parity = USBparity;
+               COMport.DataBits = USBdataBits;
+               COMport.StopBits = USBstopBits;
+            }
+            // The forwarding handlers are detached first, so that each is attached once.
+            COMport.DataReceived -= new SerialDataReceivedEventHandler(COMport_DataReceived);
+            COMport.ErrorReceived -= new SerialErrorReceivedEventHandler(COMport_ErrorReceived);
+            COMport.PinChanged -= new SerialPinChangedEventHandler(COMport_PinChanged);
             COMport.DataReceived += new SerialDataReceivedEventHandler(COMport_DataReceived);
             COMport.ErrorReceived += new SerialErrorReceivedEventHandler(COMport_ErrorReceived);            
             COMport.PinChanged += new SerialPinChangedEventHandler(COMport_PinChanged);

@@ -68,10 +68,28 @@ namespace TORLANOR.ThermaDataLogger.Tests
                 port.Parity = Parity.Even;
                 port.DataBits = 7;
                 port.StopBits = StopBits.Two;
+                port.ReadTimeout = 1234;
+                port.NewLine = "\r";
+                port.DtrEnable = true;
+                port.BaudRate = 9600;
+                Assert.True(TypeDescriptor.GetProperties(port)["BaudRate"].ShouldSerializeValue(port));
                 port.Open();
                 Assert.Equal(Parity.Even, port.COMport.Parity);
                 Assert.Equal(7, port.COMport.DataBits);
                 Assert.Equal(StopBits.Two, port.COMport.StopBits);
+                Assert.Equal(1234, port.ReadTimeout);
+                Assert.Equal("\r", port.NewLine);
+                Assert.True(port.DtrEnable);
+            }
+            // Renamed while it was a cradle, the port takes its new name and rate from the fields.
+            using (CustomPort port = new CustomPort("COM1"))
+            {
+                port.PortName = "Cradle 9999";
+                Assert.Throws<ArgumentException>(() => port.Open());
+                port.PortName = "COM7";
+                port.BaudRate = 9600;
+                port.Open();
+                Assert.Equal(9600, port.COMport.BaudRate);
             }
         }
 
@@ -83,6 +101,7 @@ namespace TORLANOR.ThermaDataLogger.Tests
                 Assert.Equal("Port busy", Assert.Throws<IOException>(() => port.Open()).Message);
                 Assert.Equal(0, port.BytesToRead);
             }
+            Assert.Equal("Port busy", Assert.Throws<IOException>(() => new CustomPort(@"\\.\COM99").Open()).Message);
         }
 
         [Fact]
