@@ -217,8 +217,16 @@ namespace TORLANOR.ThermaDataLogger
             int CharsInOutBuffer=0;
             int status = 0;
 
-            // The first ref parameter receives the count of bytes waiting to be read.
-            status = (int)USBXpress.CheckRXQueue(me.USBHandle, ref CharsInInBuffer, ref CharsInOutBuffer);
+            // The first ref parameter receives the count of bytes waiting to be read. The lock keeps
+            // Close from closing the handle during the query, and a port closed meanwhile is no
+            // longer in USB mode, so it is not queried.
+            lock (me)
+            {
+               if (me.portMode == PortMode.USB)
+               {
+                  status = (int)USBXpress.CheckRXQueue(me.USBHandle, ref CharsInInBuffer, ref CharsInOutBuffer);
+               }
+            }
 
             if (status == 0)
             {
@@ -1057,8 +1065,8 @@ namespace TORLANOR.ThermaDataLogger
                   }
                   USBHandle = h;
                }
-               // Polling stops before the mode is cleared, so the timer does not read from the
-               // closed handle.
+               // Polling stops. A tick that is already running waits for this lock and then finds
+               // the mode cleared, so it does not read from the closed handle.
                checkTimer.Change(-1, 10);
                // After Close the mode is Unknown. Open derives the mode again from USBID.
                portMode = PortMode.Unknown;
@@ -1145,6 +1153,9 @@ namespace TORLANOR.ThermaDataLogger
          {
             Close();
          }
+         // The timer is released on Dispose; from the finalizer it is left to its own.
+         if (disposing) checkTimer.Dispose();
+         base.Dispose(disposing);
       }
 
       /// <summary>
@@ -1358,6 +1369,8 @@ namespace TORLANOR.ThermaDataLogger
                         status = true;
                      }
                   }
+                  // A device that opened but refused the settings is closed again.
+                  if (!status) Close();
                }
                if (!status)
                {
@@ -1469,7 +1482,10 @@ namespace TORLANOR.ThermaDataLogger
          byte[] b = new byte[1];
          int pBytesRead=0;
          USBXpress.Read(USBHandle, out b, 1, ref pBytesRead);
-         return (int)b[0];
+         if (pBytesRead > 0)
+            return (int)b[0];
+         else
+            throw new InvalidOperationException("No Data to return");
       }
 
       /// <summary>

@@ -35,6 +35,7 @@ namespace TORLANOR.ThermaDataLogger.Tests
             Assert.Equal(2, port.Read(buffer, 0, 4));
             Assert.Equal(new byte[] { 1, 2, 0, 0 }, buffer);
             Assert.Throws<InvalidOperationException>(() => port.ReadLine());
+            Assert.Throws<InvalidOperationException>(() => port.ReadChar());
 
             port.Dispose();
             Assert.False(port.IsOpen);
