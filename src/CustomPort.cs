@@ -210,11 +210,10 @@ namespace TORLANOR.ThermaDataLogger
          // SerialPort raises DataReceived itself.
          if (me.DataReceived != null && me.portMode == PortMode.USB)
          {
-            IntPtr handle = me.USBHandle;
             // USB-mode handlers receive null event args, so they must not read e.
             SerialDataReceivedEventArgs e = null;
-            int CharsInInBuffer=0;
-            int CharsInOutBuffer=0;
+            int bytesInQueue=0;
+            int queueStatus=0;
             int status = 0;
 
             // The first ref parameter receives the count of bytes waiting to be read. The lock keeps
@@ -224,7 +223,7 @@ namespace TORLANOR.ThermaDataLogger
             {
                if (me.portMode == PortMode.USB)
                {
-                  status = (int)USBXpress.CheckRXQueue(me.USBHandle, ref CharsInInBuffer, ref CharsInOutBuffer);
+                  status = (int)USBXpress.CheckRXQueue(me.USBHandle, ref bytesInQueue, ref queueStatus);
                }
             }
 
@@ -232,7 +231,7 @@ namespace TORLANOR.ThermaDataLogger
             {
                // The event fires on every 10 ms tick while any bytes remain, so a handler that
                // reads only part of the queue is called again on the next tick.
-               if (CharsInInBuffer > 0)
+               if (bytesInQueue > 0)
                {
                   me.DataReceived(me, e);
                }
@@ -265,12 +264,11 @@ namespace TORLANOR.ThermaDataLogger
             }
             else
             {
-               // o receives the receive-queue count. The return status is ignored, so a failed
-               // call leaves o at 0.
-               int o2 = 0;
-               int o = 0;
-               USBXpress.CheckRXQueue(USBHandle, ref o, ref o2);
-               return o;
+               // The return status is ignored, so a failed call leaves bytesInQueue at 0.
+               int queueStatus = 0;
+               int bytesInQueue = 0;
+               USBXpress.CheckRXQueue(USBHandle, ref bytesInQueue, ref queueStatus);
+               return bytesInQueue;
             }
             return b;
          }
@@ -1232,8 +1230,8 @@ namespace TORLANOR.ThermaDataLogger
       public static string[] GetPortNames()
       {
          // Serial port names come first, followed by the cradles found.
-         List<string> o = new List<string>();
-         o.AddRange(SerialPort.GetPortNames());
+         List<string> names = new List<string>();
+         names.AddRange(SerialPort.GetPortNames());
          int n = 0;
          USBXpress.GetNumberOfDevices(ref n);
          for (int i = 0; i < n; i++)
@@ -1265,12 +1263,12 @@ namespace TORLANOR.ThermaDataLogger
                      StringBuilder sb2 = new StringBuilder();
                      sb2.Append("Cradle ");
                      sb2.Append(SB.ToString());
-                     o.Add(sb2.ToString());
+                     names.Add(sb2.ToString());
                   }
                }
             }            
          }
-         return o.ToArray();
+         return names.ToArray();
       }
 
 
@@ -1413,7 +1411,7 @@ namespace TORLANOR.ThermaDataLogger
             // The native read supplies its own array through the out parameter. Only the
             // pBytesRead bytes are copied into the caller's buffer at offset.
             USBXpress.Read(USBHandle, out tmpBuffer, count, ref pBytesRead);
-            // copy values from tempBuffer
+            // copy values from tmpBuffer
             Array.Copy(tmpBuffer, 0, buffer, offset, pBytesRead);
             tmpBuffer = null;
             return pBytesRead;
@@ -1500,18 +1498,16 @@ namespace TORLANOR.ThermaDataLogger
          }
          else
          {
-            int outBuff = 0, inBuff = 0;
-            // As in BytesToRead, the first ref parameter receives the receive-queue count, despite
-            // its name here.
-            USBXpress.CheckRXQueue(USBHandle, ref outBuff, ref inBuff);
-            if (outBuff == 0)
+            int bytesInQueue = 0, queueStatus = 0;
+            USBXpress.CheckRXQueue(USBHandle, ref bytesInQueue, ref queueStatus);
+            if (bytesInQueue == 0)
             {
                // Returns an empty string without calling Read when nothing is queued.
                return "";
             }
-            byte[] buffer = new byte[outBuff];
+            byte[] buffer = new byte[bytesInQueue];
             int bytesRead = 0;
-            USBXpress.Read(USBHandle, out buffer, outBuff, ref bytesRead);
+            USBXpress.Read(USBHandle, out buffer, bytesInQueue, ref bytesRead);
             // Only the bytesRead bytes are decoded, as ASCII.
             return System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
          }

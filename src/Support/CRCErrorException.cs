@@ -30,15 +30,15 @@ namespace TORLANOR.ThermaDataLogger.Support
         {
             // Three chars per byte are reserved, but only two are appended, so the capacity is
             // only a hint.
-            StringBuilder temp = new StringBuilder(CRC.Length * 3);
+            StringBuilder hex = new StringBuilder(CRC.Length * 3);
 
             for (int i = 0; i < CRC.Length; i++)
             {
                 // Two uppercase hex digits with no separator, so bytes 0x0A and 0xFF give "0AFF".
-                temp.Append(CRC[i].ToString("X2"));
+                hex.Append(CRC[i].ToString("X2"));
             }
 
-            return temp.ToString();
+            return hex.ToString();
         }
     }
 

@@ -257,7 +257,7 @@ namespace TORLANOR.ThermaDataLogger.Support
         /// Cached version that picks the 2.x or 3.x call forms; it is filled lazily on the first
         /// Open, Close, Read or Write.
         /// </summary>
-        public static Version drivVer = null;
+        public static Version dllVersion = null;
         // Gets the number of devices available
         public static ReturnCodes GetNumberOfDevices(ref Int32 noDevices)
         {
@@ -290,9 +290,9 @@ namespace TORLANOR.ThermaDataLogger.Support
         {
             // Resolve the version before the first handle exists so Close, Read and Write can
             // choose the matching signature.
-            if (drivVer == null)
+            if (dllVersion == null)
             {
-                drivVer = GetSupportVersion();
+                dllVersion = GetSupportVersion();
             }
             return (ReturnCodes)NativeMethods.SI_Open(deviceNo, ref Handle);
         }
@@ -359,18 +359,18 @@ namespace TORLANOR.ThermaDataLogger.Support
             try
             {
                 ReturnCodes result = ReturnCodes.SI_FUNCTION_NOT_SUPPORTED;
-                if (drivVer == null)
+                if (dllVersion == null)
                 {
-                    drivVer = GetSupportVersion();
+                    dllVersion = GetSupportVersion();
                 }
-                if (drivVer.Major == 3)
+                if (dllVersion.Major == 3)
                 {
                     result = (ReturnCodes)NativeMethods.SI_Close_3(Handle);
                     // The handle is cleared after the call whatever code it returned, so the
                     // caller cannot close it a second time.
                     Handle = IntPtr.Zero;
                 }
-                if (drivVer.Major == 2)
+                if (dllVersion.Major == 2)
                 {
                     result = (ReturnCodes)NativeMethods.SI_Close_2(ref Handle);
                     Handle = IntPtr.Zero;
@@ -406,15 +406,15 @@ namespace TORLANOR.ThermaDataLogger.Support
         {
             ReturnCodes result=ReturnCodes.SI_FUNCTION_NOT_SUPPORTED;
             byte[] tmp = new byte[count];
-            if (drivVer == null)
+            if (dllVersion == null)
             {
-                drivVer = GetSupportVersion();
+                dllVersion = GetSupportVersion();
             }
-            if (drivVer.Major == 3)
+            if (dllVersion.Major == 3)
             {
                 result = (ReturnCodes)NativeMethods.SI_Read_3(Handle, tmp, count, ref ActualRead, IntPtr.Zero);
             }
-            if (drivVer.Major == 2)
+            if (dllVersion.Major == 2)
             {
                 result = (ReturnCodes)NativeMethods.SI_Read_2(Handle, tmp, count, ref ActualRead);
             }
@@ -434,15 +434,15 @@ namespace TORLANOR.ThermaDataLogger.Support
         public static ReturnCodes Write(IntPtr Handle, byte[] bytesToWrite, ref int bytesWritten)
         {
             ReturnCodes result = ReturnCodes.SI_FUNCTION_NOT_SUPPORTED;
-            if (drivVer == null)
+            if (dllVersion == null)
             {
-                drivVer = GetSupportVersion();
+                dllVersion = GetSupportVersion();
             }
-            if (drivVer.Major == 3)
+            if (dllVersion.Major == 3)
             {
                 result = (ReturnCodes)NativeMethods.SI_Write_3(Handle, bytesToWrite, bytesToWrite.Length, ref bytesWritten, IntPtr.Zero);
             }
-            if (drivVer.Major == 2)
+            if (dllVersion.Major == 2)
             {
                 result = (ReturnCodes)NativeMethods.SI_Write_2(Handle, bytesToWrite, bytesToWrite.Length, ref bytesWritten);
             }
@@ -503,47 +503,47 @@ namespace TORLANOR.ThermaDataLogger.Support
         /// Sets the line control for the device
         /// </summary>
         /// <param name="Handle">the device handle to modify</param>
-        /// <param name="sb">The number of stop bits you desire</param>
-        /// <param name="tp">The type of parity bit desired</param>
+        /// <param name="stopBits">The number of stop bits you desire</param>
+        /// <param name="parity">The type of parity bit desired</param>
         /// <param name="bits">8 is the logical value</param>
         /// <returns>SI_FUNCTION_NOT_SUPPORTED, SI_FUNCTION_NOT_SUPPORTED, SI_INVALID_PARAMETER</returns>
-        public static ReturnCodes SetLineControl(IntPtr Handle, StopBits sb, Parity tp, byte bits)
+        public static ReturnCodes SetLineControl(IntPtr Handle, StopBits stopBits, Parity parity, byte bits)
         {
-            Int16 stopBits = 0;
-            switch (sb)
+            Int16 lineControl = 0;
+            switch (stopBits)
             {
                 // StopBits.None falls through to the one-stop-bit code 0.
                 case StopBits.None: //none 
                 case StopBits.One:
                     break;               //1
                 case StopBits.OnePointFive: //1.5
-                    stopBits += 1;
+                    lineControl += 1;
                     break;
                 case StopBits.Two:
-                    stopBits += 2;   //2
+                    lineControl += 2;   //2
                     break;
             }
-            switch (tp)
+            switch (parity)
             {
                 case Parity.Even:
-                    stopBits += 0x20;
+                    lineControl += 0x20;
                     break;
                 case Parity.Mark:
-                    stopBits += 0x30;
+                    lineControl += 0x30;
                     break;
                 case Parity.None:
                     break;
                 case Parity.Odd:
-                    stopBits += 0x10;
+                    lineControl += 0x10;
                     break;
                 case Parity.Space:
-                    stopBits += 0x40;
+                    lineControl += 0x40;
                     break;
             }
             // bits * 256 fits in Int16 only up to 127 data bits; real values of 5 to 8 are well
             // inside that.
-            stopBits += (Int16)(bits * 256);
-            return (ReturnCodes)NativeMethods.SI_SetLineControl(Handle, stopBits);
+            lineControl += (Int16)(bits * 256);
+            return (ReturnCodes)NativeMethods.SI_SetLineControl(Handle, lineControl);
         }
 
         /// <summary>
