@@ -126,9 +126,10 @@ namespace TORLANOR.ThermaDataLogger
      /// <param name="stopBits"></param>
       public CustomPort(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
       {
-         // Due time -1 keeps the timer stopped until a USB Open succeeds and calls Change(0, 10).
-         // The period is 10 ms, and the timer's state is this port, which TimerMethod casts back.
-         checkTimer = new Timer(new TimerCallback(TimerMethod),this,-1,10);
+         // An infinite due time keeps the timer stopped until a USB Open succeeds and calls
+         // Change(0, 10). The period is 10 ms, and the timer's state is this port, which
+         // TimerMethod casts back.
+         checkTimer = new Timer(new TimerCallback(TimerMethod),this,Timeout.Infinite,10);
          // Names starting with "com" or "\\.\com", compared in lower case, get a SerialPort. Every
          // other name is treated as a USBXpress cradle. For example, "COM3" is serial and "Cradle
          // 0001" is USB.
@@ -214,7 +215,7 @@ namespace TORLANOR.ThermaDataLogger
             SerialDataReceivedEventArgs e = null;
             int bytesInQueue=0;
             int queueStatus=0;
-            int status = 0;
+            USBXpress.ReturnCodes status = USBXpress.ReturnCodes.SI_SUCCESS;
 
             // The first ref parameter receives the count of bytes waiting to be read. The lock keeps
             // Close from closing the handle during the query, and a port closed meanwhile is no
@@ -223,11 +224,11 @@ namespace TORLANOR.ThermaDataLogger
             {
                if (me.portMode == PortMode.USB)
                {
-                  status = (int)USBXpress.CheckRXQueue(me.USBHandle, ref bytesInQueue, ref queueStatus);
+                  status = USBXpress.CheckRXQueue(me.USBHandle, ref bytesInQueue, ref queueStatus);
                }
             }
 
-            if (status == 0)
+            if (status == USBXpress.ReturnCodes.SI_SUCCESS)
             {
                // The event fires on every 10 ms tick while any bytes remain, so a handler that
                // reads only part of the queue is called again on the next tick.
@@ -995,7 +996,7 @@ namespace TORLANOR.ThermaDataLogger
                USBXpress.GetTimeouts(ref tRead, ref tWrite);
                // Without the clamp, 0xFFFFFFFF cast to int would give -1. With it, the result is
                // int.MaxValue.
-               if (tWrite > 0x7fffffff) tWrite = 0x7fffffff; // hack to avoid exceptions....
+               if (tWrite > int.MaxValue) tWrite = int.MaxValue; // hack to avoid exceptions....
                return (int)tWrite;
             }      
          }
@@ -1049,7 +1050,7 @@ namespace TORLANOR.ThermaDataLogger
                // The -1 sentinel marks the handle as closed, so a repeated Close skips the native
                // call.
                IntPtr h = (IntPtr)(-1);
-               if ((IntPtr)USBHandle != h)
+               if (USBHandle != h)
                {
                   try
                   {
@@ -1065,7 +1066,7 @@ namespace TORLANOR.ThermaDataLogger
                }
                // Polling stops. A tick that is already running waits for this lock and then finds
                // the mode cleared, so it does not read from the closed handle.
-               checkTimer.Change(-1, 10);
+               checkTimer.Change(Timeout.Infinite, 10);
                // After Close the mode is Unknown. Open derives the mode again from USBID.
                portMode = PortMode.Unknown;
             }
@@ -1135,7 +1136,7 @@ namespace TORLANOR.ThermaDataLogger
          try
          {
             // Stops polling. Any exception is swallowed so that Dispose can always continue.
-            checkTimer.Change(-1, 10);
+            checkTimer.Change(Timeout.Infinite, 10);
          }
          catch (Exception)
          {
@@ -1242,23 +1243,23 @@ namespace TORLANOR.ThermaDataLogger
             SB.Length = 256;
             int prodID=0;
             int vendorID=0;
-            int status = (int)USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_PID);
-            if (status == 0)
+            USBXpress.ReturnCodes status = USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_PID);
+            if (status == USBXpress.ReturnCodes.SI_SUCCESS)
             {
                // PID and VID come back as hex text. A string that does not parse throws
                // FormatException out of this method.
                prodID = int.Parse(SB.ToString(), NumberStyles.HexNumber);
                SB.Length = 256;
-               status = (int)USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_VID);
-               if (status == 0)
+               status = USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_VID);
+               if (status == USBXpress.ReturnCodes.SI_SUCCESS)
                {
                   vendorID = int.Parse(SB.ToString(), NumberStyles.HexNumber);
                   SB.Length = 256;
-                  status = (int)USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_SERIAL_NUMBER);
+                  status = USBXpress.GetProductString(i, ref SB, USBXpress.WhatToReturn.SI_RETURN_SERIAL_NUMBER);
                   // Only devices with this exact vendor and product pair are listed, as "Cradle "
                   // followed by the device serial number. Open matches on that serial-number
                   // suffix.
-                  if ((status == 0) && (vendorID == 0x10C4) && (prodID == 0x8213))
+                  if ((status == USBXpress.ReturnCodes.SI_SUCCESS) && (vendorID == 0x10C4) && (prodID == 0x8213))
                   {
                      StringBuilder sb2 = new StringBuilder();
                      sb2.Append("Cradle ");
@@ -1294,7 +1295,6 @@ namespace TORLANOR.ThermaDataLogger
             // keeps them only there. A new one is built when there is none or it is still open.
             if (COMport == null || COMport.IsOpen)
             {
-               COMport = null;
                COMport = new SerialPort(USBID, USBbaudRate, USBparity, USBdataBits, USBstopBits);
             }
             else
@@ -1339,8 +1339,8 @@ namespace TORLANOR.ThermaDataLogger
             {
                // The length is reset because each GetProductString call shortens the buffer.
                usbserial.Length = 256;
-               int status = (int)USBXpress.GetProductString(i, ref usbserial, USBXpress.WhatToReturn.SI_RETURN_SERIAL_NUMBER);
-               if (status == 0)
+               USBXpress.ReturnCodes status = USBXpress.GetProductString(i, ref usbserial, USBXpress.WhatToReturn.SI_RETURN_SERIAL_NUMBER);
+               if (status == USBXpress.ReturnCodes.SI_SUCCESS)
                {
                   // The match is on a case-insensitive suffix. For example, "Cradle 0001" matches
                   // a device whose serial number is "0001". The first matching device is used.
@@ -1358,11 +1358,11 @@ namespace TORLANOR.ThermaDataLogger
 
                // Each step runs only if the previous one returned 0. Open, baud rate, or line
                // control failing all give "Port busy".
-               if ((int)USBXpress.Open(deviceNum, ref this.USBHandle) == 0)
+               if (USBXpress.Open(deviceNum, ref this.USBHandle) == USBXpress.ReturnCodes.SI_SUCCESS)
                {
-                  if ((int)USBXpress.SetBaudRate(this.USBHandle, this.USBbaudRate) == 0)
+                  if (USBXpress.SetBaudRate(this.USBHandle, this.USBbaudRate) == USBXpress.ReturnCodes.SI_SUCCESS)
                   {
-                     if ((int)USBXpress.SetLineControl(this.USBHandle, this.USBstopBits, this.USBparity, (byte)this.USBdataBits) == 0)
+                     if (USBXpress.SetLineControl(this.USBHandle, this.USBstopBits, this.USBparity, (byte)this.USBdataBits) == USBXpress.ReturnCodes.SI_SUCCESS)
                      {
                         status = true;
                      }
@@ -1462,7 +1462,7 @@ namespace TORLANOR.ThermaDataLogger
          int pBytesRead=0;
          USBXpress.Read(USBHandle, out b, 1, ref pBytesRead);
          if (b.Length > 0)
-            return (int)b[0];
+            return b[0];
          else
             throw new InvalidOperationException("No Data to return");
       }
@@ -1481,7 +1481,7 @@ namespace TORLANOR.ThermaDataLogger
          int pBytesRead=0;
          USBXpress.Read(USBHandle, out b, 1, ref pBytesRead);
          if (pBytesRead > 0)
-            return (int)b[0];
+            return b[0];
          else
             throw new InvalidOperationException("No Data to return");
       }

@@ -117,8 +117,7 @@ namespace TORLANOR.ThermaDataLogger.Support
             /// <returns>Instance of modemStatus with the initial value being the byte passed in</returns>
             static public implicit operator ModemStatus(byte valuein)
             {
-                ModemStatus ms = new ModemStatus(valuein);
-                return ms;
+                return new ModemStatus(valuein);
             }
             /// <summary>
             /// Implicit conversion that returns the value of the status when converting into a byte
