@@ -3,12 +3,6 @@ using System.Text;
 
 namespace TORLANOR.ThermaDataLogger.Support
 {
-	#region Using Directives
-
-	using System;
-
-	#endregion
-
     /// <summary>
     /// Carries the CRC byte or bytes that failed; ToString shows them as hex.
     /// </summary>

@@ -2,12 +2,6 @@ using System;
 
 namespace TORLANOR.ThermaDataLogger.Support
 {
-	#region Using Directives
-
-	using System;
-
-	#endregion
-
 	/// <summary>
 	/// Progress event data; maximum and position are plain fields, so the raiser fixes their
 	/// meaning.

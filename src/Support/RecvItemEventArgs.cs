@@ -2,12 +2,6 @@ using System;
 
 namespace TORLANOR.ThermaDataLogger.Support
 {
-	#region Using Directives
-
-	using System;
-
-	#endregion
-
 	/// <summary>
 	/// Event data for a received item: a command byte with up to two payloads.
 	/// </summary>
