@@ -1022,8 +1022,6 @@ namespace TORLANOR.ThermaDataLogger
       /// </summary>
       public void Close()
       {
-         if (this == null) return;
-
          if (portMode == PortMode.Serial)
          {
             if (COMport.IsOpen)
